@@ -1,0 +1,8 @@
+namespace JalveMex
+{
+    public enum FileTransferDirection
+    {
+        Inbound,
+        Outbound
+    }
+}

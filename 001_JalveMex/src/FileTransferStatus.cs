@@ -1,0 +1,13 @@
+namespace JalveMex
+{
+    public enum FileTransferStatus
+    {
+        Ready,
+        Queued,
+        Uploaded,
+        FileToBeReceived,
+        Downloading,
+        Completed,
+        Failed
+    }
+}
