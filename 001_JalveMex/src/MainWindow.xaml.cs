@@ -2777,14 +2777,14 @@ namespace JalveMex
         /// <summary>
         /// Records a COMPLETE event: the status becomes Completed or Failed, the card is updated
         /// and, for incoming files, a message box reports the result with the save location. The
-        /// record is matched by ftId first and by fileId when that finds nothing.
+        /// record is matched by a non-empty ftId first and by fileId when that finds nothing.
         /// </summary>
         public void CompleteFileTransfer(string ftId, string fileId, bool success)
         {
             this.Dispatcher.Invoke(() =>
             {
-                // Try matching by ftId first; if not found, try by fileId
-                var fileItem = _fileTransferItems.FirstOrDefault(f => f.FtId == ftId);
+                // Try matching by a non-empty ftId first; if not found, try by fileId
+                var fileItem = string.IsNullOrEmpty(ftId) ? null : _fileTransferItems.FirstOrDefault(f => f.FtId == ftId);
                 if (fileItem == null)
                 {
                     fileItem = _fileTransferItems.FirstOrDefault(f => f.FileId == fileId);
