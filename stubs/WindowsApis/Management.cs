@@ -66,6 +66,8 @@ namespace System.Management
     {
         private const uint HKEY_USERS = 0x80000003;
         private readonly string className;
+        // Read once, on the first call, for the life of this class object.
+        private readonly Lazy<StubData> stubData = new Lazy<StubData>(StubData.Load);
 
         public ManagementClass(ManagementScope scope, ManagementPath path, object options)
         {
@@ -92,7 +94,7 @@ namespace System.Management
                 result["ReturnValue"] = 2u;
                 return result;
             }
-            StubData data = StubData.Load();
+            StubData data = stubData.Value;
             string keyPath = (string)inParameters["sSubKeyName"];
             object answer = methodName == "EnumKey"
                 ? data.ChildKeys(keyPath)

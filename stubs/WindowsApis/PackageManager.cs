@@ -10,16 +10,19 @@ namespace Windows.Management.Deployment
 {
     public sealed class PackageManager
     {
+        // Read once, on the first call, for the life of this manager.
+        private readonly Lazy<StubData> stubData = new Lazy<StubData>(StubData.Load);
+
         public IEnumerable<Package> FindPackagesForUser(string userSecurityId)
         {
-            StubData data = StubData.Load();
+            StubData data = stubData.Value;
             var found = data.packages.FirstOrDefault(p => p.Key.Equals(userSecurityId, StringComparison.OrdinalIgnoreCase)).Value;
             return (found ?? new List<StubPackage>()).Select(p => new Package(p)).ToList();
         }
 
         public IEnumerable<PackageUserInformation> FindUsers(string packageFullName)
         {
-            StubData data = StubData.Load();
+            StubData data = stubData.Value;
             return data.packages
                 .Where(p => p.Value.Any(pkg => pkg.fullName == packageFullName))
                 .Select(p => new PackageUserInformation { UserSecurityId = p.Key })

@@ -21,8 +21,8 @@ namespace WindowsHostStandIn
         public Dictionary<string, Dictionary<string, string>> registry { get; set; } = new Dictionary<string, Dictionary<string, string>>();
 
         /// <summary>
-        /// Read anew on every call, so a changed file or variable is seen by the next run of Main.
-        /// Without the variable the sample-data.json built next to the program is read.
+        /// Read anew on every call; each stand-in object reads it once, so the next run of Main sees
+        /// a changed file or variable. Without the variable the sample-data.json built next to the program is read.
         /// </summary>
         public static StubData Load()
         {
@@ -38,12 +38,13 @@ namespace WindowsHostStandIn
         /// </summary>
         public string[] ChildKeys(string keyPath)
         {
-            string prefix = keyPath.TrimEnd('\\') + "\\";
+            string path = keyPath.TrimEnd('\\');
+            string prefix = path + "\\";
             bool exists = false;
             var children = new List<string>();
             foreach (string key in registry.Keys)
             {
-                if (key.Equals(keyPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                if (key.Equals(path, StringComparison.OrdinalIgnoreCase))
                     exists = true;
                 else if (key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
