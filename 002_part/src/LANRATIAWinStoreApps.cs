@@ -70,6 +70,12 @@ class LANRATIAWinStoreApps {
                         jsonCell = jsonCell.Replace("\"", "\\\"");
                     }
 
+                    // Control characters may not stand raw in a JSON string, so each one is
+                    // written as a \u escape.
+                    if(jsonCell.Any(char.IsControl)) {
+                        jsonCell = string.Concat(jsonCell.Select(c => char.IsControl(c) ? "\\u" + ((int)c).ToString("x4") : c.ToString()));
+                    }
+
                     if (j < ds.Tables[0].Columns.Count - 1)
                     {
 
@@ -152,8 +158,9 @@ class LANRATIAWinStoreApps {
         List<string> userSIDs = new List<string>();
         try
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_LoggedOnUser");
-            foreach (ManagementObject obj in searcher.Get())
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_LoggedOnUser");
+            using ManagementObjectCollection loggedOnUsers = searcher.Get();
+            foreach (ManagementObject obj in loggedOnUsers)
             {
                 try
                 {

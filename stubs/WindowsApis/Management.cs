@@ -41,11 +41,18 @@ namespace System.Management
     {
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string queryString) { }
 
-        public List<ManagementObject> Get() => new List<ManagementObject>();
+        public ManagementObjectCollection Get() => new ManagementObjectCollection();
+
+        public void Dispose() { }
     }
 
     public class ManagementScope
