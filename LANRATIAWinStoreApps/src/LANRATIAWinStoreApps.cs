@@ -81,24 +81,24 @@ class LANRATIAWinStoreApps {
 
                         // The int-typed source and status columns are emitted as bare JSON
                         // numbers; every other column is quoted.
-                        if (ds.Tables[0].Columns[j].ColumnName.ToString().Equals("source") || ds.Tables[0].Columns[j].ColumnName.ToString().Equals("status"))
+                        if (ds.Tables[0].Columns[j].ColumnName.Equals("source") || ds.Tables[0].Columns[j].ColumnName.Equals("status"))
                         {
-                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + jsonCell + ",");
+                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName + "\":" + jsonCell + ",");
                         }
                         else
                         {
-                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":\"" + jsonCell + "\",");
+                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName + "\":\"" + jsonCell + "\",");
                         }
                     }
                     else if (j == ds.Tables[0].Columns.Count - 1)
                     {
-                        if (ds.Tables[0].Columns[j].ColumnName.ToString().Equals("source") || ds.Tables[0].Columns[j].ColumnName.ToString().Equals("status"))
+                        if (ds.Tables[0].Columns[j].ColumnName.Equals("source") || ds.Tables[0].Columns[j].ColumnName.Equals("status"))
                         {
-                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + jsonCell);
+                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName + "\":" + jsonCell);
                         }
                         else
                         {
-                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":\"" + jsonCell + "\"");
+                            JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName + "\":\"" + jsonCell + "\"");
                         }
                     }
                 }
@@ -252,7 +252,7 @@ class LANRATIAWinStoreApps {
         try {
             fullName = package.Id.FullName.ToString();
         }
-        catch (Exception WinStoreException) {
+        catch (Exception) {
             // A package without a readable full name cannot be keyed or looked up in the registry,
             // so it is skipped entirely.
             return;
@@ -261,7 +261,7 @@ class LANRATIAWinStoreApps {
         try {
             versionCode = package.Id.Version.Major.ToString() + "." + package.Id.Version.Minor.ToString() + "." + package.Id.Version.Build.ToString() + "." + package.Id.Version.Revision.ToString();
         }
-        catch (Exception WinStoreException) {
+        catch (Exception) {
             versionCode = "0.0.0.0";
         }
 
@@ -269,15 +269,15 @@ class LANRATIAWinStoreApps {
         {
             installLocation = package.InstalledLocation.Path.ToString();
         }
-        catch (Exception WinStoreException)
+        catch (Exception)
         {
             installLocation = "--";
         }
 
         try {
-            string[] tempStr = fullName.Split('_');
+            string[] nameParts = fullName.Split('_');
             int i = 0;
-            foreach (string partOfPKG in tempStr) {
+            foreach (string partOfPKG in nameParts) {
                 if (i == 2) {
                     virtualSpace = "X64";
                     if (partOfPKG.Equals("x86")) {
@@ -287,7 +287,7 @@ class LANRATIAWinStoreApps {
                 i++;
             }
         }
-        catch (Exception WinStoreException)
+        catch (Exception)
         {
             virtualSpace = "X64";
         }
@@ -410,9 +410,9 @@ class LANRATIAWinStoreApps {
                         // stays "Contoso.App". If anything throws, the whole full name is used
                         // instead.
                         if (string.IsNullOrEmpty(softwareName) || softwareName.Contains("@{")) {
-                            string[] tempStr = fullName.Split('_');
+                            string[] nameParts = fullName.Split('_');
                             int i = 0;
-                            foreach (string partOfPKG in tempStr) {
+                            foreach (string partOfPKG in nameParts) {
                                 if (i == 0) {
                                     if (partOfPKG.ToLower().StartsWith("microsoft.windows.")) {
                                         string[] parts = partOfPKG.Split('.');
@@ -487,17 +487,17 @@ class LANRATIAWinStoreApps {
             // Without the GetStoreApps argument nothing is printed and the exit code is 0.
             if (args.Length != 0 && args[0].Equals("GetStoreApps"))
             {
-                DataTable virtualSpaceDT = new DataTable();
-                virtualSpaceDT.Columns.Add("softwareName", typeof(string));
-                virtualSpaceDT.Columns.Add("uniqueIdentifier", typeof(string));
-                virtualSpaceDT.Columns.Add("status", typeof(int));
-                virtualSpaceDT.Columns.Add("versionName", typeof(string));
-                virtualSpaceDT.Columns.Add("source", typeof(int));
-                virtualSpaceDT.Columns.Add("versionCode", typeof(string));
-                virtualSpaceDT.Columns.Add("virtualSpace", typeof(string));
-                virtualSpaceDT.Columns.Add("uninstallString", typeof(string));
-                virtualSpaceDT.Columns.Add("softwareLocation", typeof(string));
-                virtualSpaceDT.Columns.Add("manufacturerName", typeof(string));
+                DataTable storeAppsTable = new DataTable();
+                storeAppsTable.Columns.Add("softwareName", typeof(string));
+                storeAppsTable.Columns.Add("uniqueIdentifier", typeof(string));
+                storeAppsTable.Columns.Add("status", typeof(int));
+                storeAppsTable.Columns.Add("versionName", typeof(string));
+                storeAppsTable.Columns.Add("source", typeof(int));
+                storeAppsTable.Columns.Add("versionCode", typeof(string));
+                storeAppsTable.Columns.Add("virtualSpace", typeof(string));
+                storeAppsTable.Columns.Add("uninstallString", typeof(string));
+                storeAppsTable.Columns.Add("softwareLocation", typeof(string));
+                storeAppsTable.Columns.Add("manufacturerName", typeof(string));
                 
                 List<string> loggedInSIDs = GetLoggedInUserSIDs();
                 // The registry is used as a fallback only when WMI finds no logged-on users, for
@@ -523,7 +523,7 @@ class LANRATIAWinStoreApps {
                         {
                             try
                             {
-                                FetchStorePKGDetails(package, virtualSpaceDT, registry, userSubkeys);
+                                FetchStorePKGDetails(package, storeAppsTable, registry, userSubkeys);
                             }
                             catch {}
                         }
@@ -535,20 +535,20 @@ class LANRATIAWinStoreApps {
                 
                 // Rows are deduplicated by full package name, because the same package appears
                 // once for each user that has it.
-                string App_result_json = StoreAppsDataToJson(ClearDuplication("uniqueIdentifier", virtualSpaceDT));
+                string App_result_json = StoreAppsDataToJson(ClearDuplication("uniqueIdentifier", storeAppsTable));
                 if(App_result_json == null) App_result_json = "[]";
                 // The output is wrapped in a STOREAPPS object and ends with a NUL character after
                 // the closing brace, which the reading agent receives as part of the output.
                 Console.WriteLine("{\"STOREAPPS\":" + App_result_json + "}\0");
             }
         }
-        catch (UnauthorizedAccessException unAuthorizedAccessException) {
+        catch (UnauthorizedAccessException) {
             Console.WriteLine("WinStoreApps Exception Accessing \n");
             // Any exception that escapes the collection code gives exit code 1 and a short message
             // in place of JSON.
             return 1;
         }
-        catch (Exception genericException) {
+        catch (Exception) {
             Console.WriteLine("WinStoreApps exception \n");
             return 1;
         }
