@@ -194,7 +194,7 @@ namespace JalveMex
                     // return value is zero either way.
                     handled = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }
@@ -290,7 +290,7 @@ namespace JalveMex
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -349,7 +349,7 @@ namespace JalveMex
                         }
                     }
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
             });
         }
 
@@ -363,7 +363,7 @@ namespace JalveMex
         {
 
 
-            var dataToSent = new
+            var dataToSend = new
             {
                 toolId = toolId,
                 data = new
@@ -372,7 +372,7 @@ namespace JalveMex
                     data = reqData
                 }
             };
-            MainWindow.SendToAgent(Newtonsoft.Json.JsonConvert.SerializeObject(dataToSent));
+            MainWindow.SendToAgent(Newtonsoft.Json.JsonConvert.SerializeObject(dataToSend));
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace JalveMex
         public static async Task SendCommandsToAgentAsync(int toolId, string reqData)
         {
 
-            var dataToSent = new
+            var dataToSend = new
             {
                 toolId = toolId,
                 data = new
@@ -391,7 +391,7 @@ namespace JalveMex
                     data = reqData
                 }
             };
-            await MainWindow.SendToAgentAsync(Newtonsoft.Json.JsonConvert.SerializeObject(dataToSent));
+            await MainWindow.SendToAgentAsync(Newtonsoft.Json.JsonConvert.SerializeObject(dataToSend));
         }
 
         /// <summary>
@@ -509,7 +509,7 @@ namespace JalveMex
                     System.Windows.Application.Current.Shutdown();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -557,7 +557,7 @@ namespace JalveMex
                     EndScreenSharingSession();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -628,7 +628,7 @@ namespace JalveMex
                     return process.ExitCode;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 2;
             }
@@ -655,7 +655,7 @@ namespace JalveMex
                     Application.Current.Shutdown();
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // If sending fails, still close the window
                 Application.Current.Shutdown();
@@ -1755,7 +1755,7 @@ namespace JalveMex
                         // Remove from UI
                         FileTransferListPanel.Children.Remove(fileItem);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 };
@@ -2258,7 +2258,7 @@ namespace JalveMex
                 // Remove from tracking
                 _fileTransferItems.Remove(fileItem);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -2282,7 +2282,7 @@ namespace JalveMex
 
                 MainWindow.SendCommandsToAgent(2, JsonConvert.SerializeObject(response));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -2424,7 +2424,7 @@ namespace JalveMex
                             });
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }
@@ -2611,7 +2611,7 @@ namespace JalveMex
                             MainWindow.SendCommandsToAgent(2, JsonConvert.SerializeObject(downloadRequest));
                             successCount++;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                         }
                     }
@@ -2649,13 +2649,13 @@ namespace JalveMex
                     fileSize = f.FileSize
                 }).ToList();
 
-                var tempData = new
+                var uploadRequest = new
                 {
                     type = "INITIATE_UPLOAD",
                     files = fileDataList
                 };
 
-                MainWindow.SendCommandsToAgent(2, JsonConvert.SerializeObject(tempData));
+                MainWindow.SendCommandsToAgent(2, JsonConvert.SerializeObject(uploadRequest));
             }
             catch (Exception ex)
             {
@@ -2703,7 +2703,7 @@ namespace JalveMex
 
                 MainWindow.SendCommandsToAgent(2, JsonConvert.SerializeObject(cancelInfo));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
